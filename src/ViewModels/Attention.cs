@@ -21,7 +21,7 @@ namespace RalneRia
             Timestamp = 0;
             Param = "";
 
-            LoadFromJson(@"RegMap\attention.txt");
+            LoadFromJson(@"RegMap/attention.txt");
         }
 
         public void LoadFromJson(string fileName)
