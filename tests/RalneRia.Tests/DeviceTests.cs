@@ -133,10 +133,10 @@ namespace RalneRia.Tests
             using (SerialPort device = new SerialPort(pair[0], 115200))
             {
                 device.Open();
-                device.Write(new byte[] { 0x01, 0x02, 0x03 }.Concat(ReadResponse(task.Id, 77)).ToArray(), 0, 15);
+                device.Write(new byte[] { 0x01, 0x02, 0x03 }.Concat(RegsFixture.ReadResponse(BitConverter.GetBytes(task.Id), BitConverter.GetBytes(77u))).ToArray(), 0, 15);
                 Assert.True(RegsFixture.Eventually(() => task.Value == "77"));
 
-                byte[] packet = ReadResponse(task.Id, 78);
+                byte[] packet = RegsFixture.ReadResponse(BitConverter.GetBytes(task.Id), BitConverter.GetBytes(78u));
                 device.Write(packet, 0, 5);
                 Thread.Sleep(200);
                 Assert.Equal("77", task.Value);
@@ -161,17 +161,6 @@ namespace RalneRia.Tests
             Assert.True(regs.SerPro.SerCom.OpenPort(this.fixture.ProgramPort));
             regs.SerPro.ReadSingleReg(regs.Collection.IndexOf(task));
             Assert.True(RegsFixture.Eventually(() => task.Value == "5"));
-        }
-
-        static byte[] ReadResponse(uint id, uint value)
-        {
-            byte[] packet = new byte[12];
-            packet[0] = (byte)SerialProtocol.START_BYTE;
-            packet[1] = (byte)SerialProtocol.PacketId.READ_RESPONSE;
-            packet[2] = 12;
-            BitConverter.GetBytes(id).CopyTo(packet, 4);
-            BitConverter.GetBytes(value).CopyTo(packet, 8);
-            return packet;
         }
     }
 }

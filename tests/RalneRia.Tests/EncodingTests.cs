@@ -15,17 +15,6 @@ namespace RalneRia.Tests
             return new RegItem { Id = id, VarType = type, Access = access, EnumStr = new[] { "OFF", "ON", "AUTO" }, EnumValue = new[] { 0, 1, 5 } };
         }
 
-        static byte[] ReadResponse(params byte[][] registers)
-        {
-            byte[] body = registers.SelectMany(r => r).ToArray();
-            byte[] packet = new byte[4 + body.Length];
-            packet[0] = (byte)SerialProtocol.START_BYTE;
-            packet[1] = (byte)SerialProtocol.PacketId.READ_RESPONSE;
-            BitConverter.GetBytes((ushort)packet.Length).CopyTo(packet, 2);
-            body.CopyTo(packet, 4);
-            return packet;
-        }
-
         static void Parse(byte[] packet, params RegItem[] registers)
         {
             ObservableCollection<RegItem> collection = new ObservableCollection<RegItem>(registers);
@@ -47,7 +36,7 @@ namespace RalneRia.Tests
             Assert.Equal(4 + SerialProtocol.REG_LENGTH[id & 15], request.Length);
 
             RegItem read = Reg(id, type);
-            Parse(ReadResponse(request), read);
+            Parse(RegsFixture.ReadResponse(request), read);
             Assert.Equal(value, read.Value);
         }
 
@@ -63,7 +52,7 @@ namespace RalneRia.Tests
             integer.Max = 100;
             integer.NewValue = "3";
 
-            Parse(ReadResponse(real.GetWriteRequest(), integer.GetWriteRequest()), real, integer);
+            Parse(RegsFixture.ReadResponse(real.GetWriteRequest(), integer.GetWriteRequest()), real, integer);
             Assert.Equal("10.0", real.Value);
             Assert.Equal("5", integer.Value);
         }
@@ -86,7 +75,7 @@ namespace RalneRia.Tests
             byte[] unknown = BitConverter.GetBytes(0x00000F03u).Concat(BitConverter.GetBytes(7UL)).ToArray();
             byte[] value = BitConverter.GetBytes(0x00000102u).Concat(BitConverter.GetBytes(42u)).ToArray();
 
-            Parse(ReadResponse(unknown, value), known);
+            Parse(RegsFixture.ReadResponse(unknown, value), known);
             Assert.Equal("42", known.Value);
         }
     }

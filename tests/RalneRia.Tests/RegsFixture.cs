@@ -62,6 +62,18 @@ namespace RalneRia.Tests
             return process;
         }
 
+        // A READ_RESPONSE packet as the device sends it, around the given register bytes.
+        public static byte[] ReadResponse(params byte[][] registers)
+        {
+            byte[] body = registers.SelectMany(r => r).ToArray();
+            byte[] packet = new byte[4 + body.Length];
+            packet[0] = (byte)SerialProtocol.START_BYTE;
+            packet[1] = (byte)SerialProtocol.PacketId.READ_RESPONSE;
+            BitConverter.GetBytes((ushort)packet.Length).CopyTo(packet, 2);
+            body.CopyTo(packet, 4);
+            return packet;
+        }
+
         public static bool Eventually(Func<bool> condition)
         {
             Stopwatch watch = Stopwatch.StartNew();
