@@ -100,7 +100,10 @@ namespace RalneRia.Tests
             {
                 process.Kill();
             }
-            Directory.Delete(this.folder, true);
+            if (Directory.Exists(this.folder))
+            {
+                Directory.Delete(this.folder, true);
+            }
         }
     }
 
