@@ -250,6 +250,7 @@ namespace RalneRia
         public void ShowDebug()
         {
             IList<RegItem> result = this.Collection.Where(a => this.Debug.Contains(a.FullName)).ToList();
+            foreach (RegItem reg in this.Collection) reg.PropertyChanged -= MyColl_PropertyChanged; // Clear reports no OldItems
             this.Collection.Clear();
 
             foreach (RegItem reg in result)

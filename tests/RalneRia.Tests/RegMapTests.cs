@@ -1,5 +1,7 @@
 using System.IO;
+using System.IO.Ports;
 using System.Linq;
+using System.Threading;
 using RalneRia;
 using Xunit;
 
@@ -39,6 +41,19 @@ namespace RalneRia.Tests
             Assert.Equal(34, regs.Collection.Count);
             Assert.Contains(regs.Collection, r => r.FullName == "DBG_DIN_AVG_4");
             Assert.DoesNotContain(regs.Collection, r => r.FullName == "OSC_START");
+
+            string[] pair = this.fixture.PtyPair("debug");
+            regs.SerPro.SerCom.ClosePort();
+            regs.SerPro.SerCom.OpenPort(pair[1]);
+            using (SerialPort device = new SerialPort(pair[0], 115200))
+            {
+                device.Open();
+                regs.GetItem("SYS_TASK_CONTROL").NewValue = "4";
+                Assert.True(RegsFixture.Eventually(() => device.BytesToRead >= 12));
+                Thread.Sleep(200);
+                Assert.Equal(12, device.BytesToRead); // one WRITE_REG packet
+            }
+            regs.SerPro.SerCom.ClosePort();
 
             regs.ShowAll();
             Assert.Equal(all, regs.Collection.Count);

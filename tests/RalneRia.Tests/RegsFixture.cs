@@ -40,6 +40,7 @@ namespace RalneRia.Tests
                 this.ProgramPort = pair[1];
             }
             this.Fresh();
+            this.Regs.SerPro.SerCom.ClosePort();
             this.Regs.SerPro.SerCom.OpenPort(this.ProgramPort);
             return this.Regs;
         }
