@@ -146,7 +146,7 @@ namespace RalneRia
             data[1] = (byte)SerialProtocol.PacketId.GET_EVENT; 
             BitConverter.GetBytes(12).CopyTo(data, 2);
             BitConverter.GetBytes(collection[0].Id).CopyTo(data, 4);
-            BitConverter.GetBytes(att.Timestamp).CopyTo(data, 8);
+            BitConverter.GetBytes(timestamp).CopyTo(data, 8);
             SerCom.SendData(data);
         }
 

@@ -82,6 +82,10 @@ namespace RalneRia.Tests
             regs.SerPro.GetEventsFrom(0);
             Assert.True(RegsFixture.Eventually(() => regs.SerPro.AttQueue.Any(l => l.Contains("[ATT_REG_WRITTEN]: 0x02000112 \"Register written\""))));
             Assert.Contains(regs.SerPro.AttQueue, l => l.Contains("[ATT_POWER_ON]:  \"Device powered on\""));
+
+            regs.SerPro.AttQueue.Clear();
+            regs.SerPro.GetEventsFrom(0);
+            Assert.True(RegsFixture.Eventually(() => regs.SerPro.AttQueue.Any(l => l.Contains("[ATT_POWER_ON]"))));
         }
 
         [Fact]
