@@ -49,7 +49,7 @@ namespace RalneRia
         public int TryParse(ref byte[] data, int index)
         {
             int pkt_len = 0;
-            if ((data.Length - index) >= 8) // Min body =  4b header + 4b timestamp
+            if ((data.Length - index) >= 8 && (data.Length - index) >= 8 + data[index]) // Min body =  4b header + 4b timestamp, then the parameter bytes (their count is the header's low byte)
             {
                 uint uint_code = BitConverter.ToUInt32(data, index);
                 int param_len = (int)(uint_code >> 0) & 0xff;

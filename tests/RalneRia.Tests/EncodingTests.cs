@@ -78,5 +78,12 @@ namespace RalneRia.Tests
             Parse(RegsFixture.ReadResponse(unknown, value), known);
             Assert.Equal("42", known.Value);
         }
+
+        [Fact]
+        public void EventWhoseParameterIsCutShortIsNotParsed()
+        {
+            byte[] data = { 5, 2, 0, 0, 1, 0, 0, 0, (byte)'a', (byte)'b' }; // ATT_REG_WRITTEN with 5 parameter bytes, 2 here
+            Assert.Equal(0, new Attention().TryParse(ref data, 0));
+        }
     }
 }
