@@ -27,11 +27,12 @@ namespace RalneRia
             graph.SetBinding(CartesianChart.SeriesProperty, myBinding);
 
             chart = new double[1024];
+            Values = new ChartValues<double>(chart);
 
             var series1 = new LineSeries
             {
                 Title = "Serie ",
-                Values = new ChartValues<double>(chart),
+                Values = Values,
                 Fill = Brushes.Transparent,
                 LineSmoothness = 0,
                 PointGeometry = null
