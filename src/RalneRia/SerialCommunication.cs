@@ -16,7 +16,7 @@ namespace RalneRia
         public bool portOpened = false;
         int showPortClosed = 0, writeErrors = 0;
 
-        private byte[] serialReceivedBuffer = new byte[100000];
+        private byte[] serialReceivedBuffer = new byte[USB_BUFFER_LENGTH];
         private int indexRead = 0, bytesRead = 0, bytesTotal = 0, lastPacketLength = 0;
 
         public delegate void ParseRegisterData(byte[] data);

@@ -26,7 +26,7 @@ namespace RalneRia
             myBinding.Source = this;
             graph.SetBinding(CartesianChart.SeriesProperty, myBinding);
 
-            chart = new double[1024];
+            chart = new double[Length];
             Values = new ChartValues<double>(chart);
 
             var series1 = new LineSeries
