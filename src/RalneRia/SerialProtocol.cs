@@ -2,6 +2,7 @@ using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Collections.Generic;
+using System.Linq;
 using static RalneRia.SerialCommunication;
 
 namespace RalneRia
@@ -60,8 +61,6 @@ namespace RalneRia
 
         public void ParseRegisterResp(byte[] data)
         {
-            bool flag;
-            RegItem reg = new RegItem();
             int startIndex = 4, parsedBytes = 0;
 
             try
@@ -91,8 +90,7 @@ namespace RalneRia
                         break;
 
                     case (byte)PacketId.FW_UPG_ACK: //upgrade firmware
-                        flag = this.ParseUpgradeResponse(data);
-                        if (flag) //move to next packet
+                        if (this.ParseUpgradeResponse(data)) //move to next packet
                         {                            
                             this.SendUpgradeData();
                         }
@@ -195,11 +193,11 @@ namespace RalneRia
 
             for (int i = 0; i < names.Length; i++)
             {
-                RegItem reg = System.Linq.Enumerable.FirstOrDefault(collection, a => a.FullName.Equals(names[i], StringComparison.OrdinalIgnoreCase));
+                RegItem reg = collection.FirstOrDefault(a => a.FullName.Equals(names[i], StringComparison.OrdinalIgnoreCase));
                 if (reg == null)
                 {
                     //read first regiser as dummy request/reponse
-                    reg = System.Linq.Enumerable.First(collection);
+                    reg = collection.First();
                 }
                 
                 reg.GetReadRequest().CopyTo(data, 4 + i * 4);
