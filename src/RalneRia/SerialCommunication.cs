@@ -42,20 +42,20 @@ namespace RalneRia
             Regex _rx = new Regex(pattern, RegexOptions.IgnoreCase);
             List<string> comports = new List<string>();
             RegistryKey rk = Registry.LocalMachine;
-            RegistryKey rks = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
-            foreach (string s1 in rks.GetSubKeyNames())
+            RegistryKey enumKey = rk.OpenSubKey("SYSTEM\\CurrentControlSet\\Enum");
+            foreach (string busName in enumKey.GetSubKeyNames())
             {
-                RegistryKey rkVID_PID = rks.OpenSubKey(s1);
-                foreach (string s2 in rkVID_PID.GetSubKeyNames())
+                RegistryKey busKey = enumKey.OpenSubKey(busName);
+                foreach (string deviceName in busKey.GetSubKeyNames())
                 {
-                    if (_rx.Match(s2).Success)
+                    if (_rx.Match(deviceName).Success)
                     {
-                        RegistryKey rk3 = rkVID_PID.OpenSubKey(s2);
-                        foreach (string s3 in rk3.GetSubKeyNames())
+                        RegistryKey deviceKey = busKey.OpenSubKey(deviceName);
+                        foreach (string instanceName in deviceKey.GetSubKeyNames())
                         {
-                            RegistryKey rk4 = rk3.OpenSubKey(s3);
-                            RegistryKey rk5 = rk4.OpenSubKey("Device Parameters");
-                            comports.Add((string)rk5.GetValue("PortName"));
+                            RegistryKey instanceKey = deviceKey.OpenSubKey(instanceName);
+                            RegistryKey parametersKey = instanceKey.OpenSubKey("Device Parameters");
+                            comports.Add((string)parametersKey.GetValue("PortName"));
                         }
                     }
                 }

@@ -157,9 +157,9 @@ namespace RalneRia
             SerCom.SendData(data);
         }
 
-        public void ReadSingleReg(int par)
+        public void ReadSingleReg(int index)
         {
-            byte[] regReq = collection[par].GetReadRequest();
+            byte[] regReq = collection[index].GetReadRequest();
             byte[] data = new byte[regReq.Length + 4];
             data[0] = (byte)SerialProtocol.START_BYTE;
             data[1] = (byte)SerialProtocol.PacketId.READ_REG;
@@ -169,9 +169,9 @@ namespace RalneRia
             
         }
 
-        public void WriteSingleReg(int par)
+        public void WriteSingleReg(int index)
         {
-            byte[] regReq = collection[par].GetWriteRequest();
+            byte[] regReq = collection[index].GetWriteRequest();
             byte[] data = new byte[regReq.Length + 4];
             if (regReq.Length != 0)
             {
@@ -327,8 +327,8 @@ namespace RalneRia
                 this.lastOffset = BitConverter.ToInt32(packet, 4);
                 if (lastOffset == pendingOffset)
                 {
-                    int flashSuccessfull = BitConverter.ToInt32(packet, 8);
-                    switch (flashSuccessfull)
+                    int flashStatus = BitConverter.ToInt32(packet, 8);
+                    switch (flashStatus)
                     {
                         case 0:
                             success = true;

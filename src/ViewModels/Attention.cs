@@ -26,8 +26,8 @@ namespace RalneRia
 
         public void LoadFromJson(string fileName)
         {
-            JsonSerializer er = new JsonSerializer();
-            er.NullValueHandling = NullValueHandling.Ignore;
+            JsonSerializer serializer = new JsonSerializer();
+            serializer.NullValueHandling = NullValueHandling.Ignore;
 
             try
             {
@@ -37,7 +37,7 @@ namespace RalneRia
 
                     using (JsonReader reader = new JsonTextReader(sr))
                     {
-                        Attentions = er.Deserialize<List<AttItem>>(reader);
+                        Attentions = serializer.Deserialize<List<AttItem>>(reader);
                     }
                 }
             }
