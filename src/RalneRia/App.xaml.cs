@@ -10,11 +10,11 @@ namespace RalneRia
     public partial class App : Application
     {
 
-        private void OnKeyDownHandler(object sender, System.Windows.Input.KeyEventArgs e)
+        private void OnKeyDownHandler(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Return)
             {
-                System.Windows.Controls.TextBox tb = sender as System.Windows.Controls.TextBox;
+                TextBox tb = sender as TextBox;
                 tb.MoveFocus(new TraversalRequest(FocusNavigationDirection.Next));                          
             }
         }

@@ -52,7 +52,7 @@ namespace RalneRia
             if ((data.Length - index) >= 8 && (data.Length - index) >= 8 + data[index]) // Min body =  4b header + 4b timestamp, then the parameter bytes (their count is the header's low byte)
             {
                 uint uint_code = BitConverter.ToUInt32(data, index);
-                int param_len = (int)(uint_code >> 0) & 0xff;
+                int param_len = (int)uint_code & 0xff;
                 uint_code >>= 8;
 
                 Code = "ATT_UNKNOWN";

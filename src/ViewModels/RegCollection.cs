@@ -57,11 +57,9 @@ namespace RalneRia
         {
             string folder = @"Log";
 
-            bool isExists = System.IO.Directory.Exists(folder);
+            if (!Directory.Exists(folder)) Directory.CreateDirectory(folder);
 
-            if (!isExists) System.IO.Directory.CreateDirectory(folder);
-
-            LogFileName = folder + "/" + System.DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + "-log.txt";
+            LogFileName = folder + "/" + DateTime.Now.ToString("yyyy-MM-dd-HH-mm-ss") + "-log.txt";
 
             threadStatusMiner = new Thread(StatusMiner);
             threadStatusMiner.IsBackground = true;
@@ -94,11 +92,11 @@ namespace RalneRia
                 else
                 {
                     outputFileStream = new FileStream(LogFileName, FileMode.Append);
-                    string thisLine = System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + line.TrimEnd(new char[] { '\r', '\n' }) + Environment.NewLine;
+                    string thisLine = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + line.TrimEnd(new char[] { '\r', '\n' }) + Environment.NewLine;
 
                     StatusOut.Enqueue(thisLine);
 
-                    byte[] arr = System.Text.Encoding.Default.GetBytes(thisLine.ToCharArray());
+                    byte[] arr = System.Text.Encoding.Default.GetBytes(thisLine);
                     outputFileStream.Write(arr, 0, arr.Length);
                     outputFileStream.Close();
                 }
