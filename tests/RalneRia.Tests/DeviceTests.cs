@@ -8,7 +8,8 @@ using Xunit;
 
 namespace RalneRia.Tests
 {
-    // The device jobs, through the shared RegCollection and its SerialProtocol, over a pty pair to the Device stand-in.
+    // What the program does with the device, through the shared RegCollection and its SerialProtocol, over a pty
+    // pair to the Device stand-in.
     [Collection("Regs")]
     public class DeviceTests
     {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RalneRia.Tests
 {
-    // The register-map jobs, on the map that ships with the program.
+    // What the program does with register map files, on the map that ships with the program.
     [Collection("Regs")]
     public class RegMapTests
     {
