@@ -157,6 +157,8 @@ namespace RalneRia.Tests
             RegCollection regs = this.fixture.Connected();
             RegItem task = regs.GetItem("SYS_TASK_CONTROL");
             task.NewValue = "5";
+            regs.SerPro.ReadSingleReg(regs.Collection.IndexOf(task));
+            Assert.True(RegsFixture.Eventually(() => task.Value == "5")); // in the device before the port closes
             regs.SerPro.SerCom.ClosePort();
             task.NewValue = "6";
 
@@ -165,7 +167,7 @@ namespace RalneRia.Tests
 
             Assert.True(regs.SerPro.SerCom.OpenPort(this.fixture.ProgramPort));
             regs.SerPro.ReadSingleReg(regs.Collection.IndexOf(task));
-            Assert.True(RegsFixture.Eventually(() => task.Value == "5"));
+            Assert.True(RegsFixture.Eventually(() => task.NewValue == "5"));
         }
     }
 }
